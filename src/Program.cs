@@ -72,7 +72,7 @@ namespace BSBalance2 {
 
             // A null time cancels any wake-up already registered for this executable, so only the
             // one set by Schedule stays active.
-            CeRunAppAtTime(Assembly.GetExecutingAssembly().GetName().CodeBase, st);
+            CeRunAppAtTime(Assembly.GetExecutingAssembly().Location, st);
 
             LoadConf();
 
@@ -542,7 +542,7 @@ namespace BSBalance2 {
       private static void LoadConf() {
          XmlReader xml;
          try {
-            string appPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
+            string appPath = Assembly.GetExecutingAssembly().Location;
 
             string dirPath = Path.GetDirectoryName(appPath);
             if (dirPath[dirPath.Length - 1] != Path.DirectorySeparatorChar)
@@ -672,7 +672,7 @@ namespace BSBalance2 {
          st.wSecond = (ushort)min.Second;
          st.wYear = (ushort)min.Year;
 
-         CeRunAppAtTime(Assembly.GetExecutingAssembly().GetName().CodeBase, st);
+         CeRunAppAtTime(Assembly.GetExecutingAssembly().Location, st);
       }
 
    }
