@@ -550,78 +550,77 @@ namespace BSBalance2 {
 
             // The config is an XML file beside the executable with the same base name.
             xml = XmlReader.Create(dirPath + Path.GetFileNameWithoutExtension(appPath) + ".xml");
+
+            xml.MoveToContent();
+            xml.ReadStartElement();
+
+            while (xml.IsStartElement()) {
+               if (xml.Name == "PhoneNum") {
+                  phoneNum = xml.ReadString();
+               }
+               else if (xml.Name == "SearchString") {
+                  searchString = xml.ReadString();
+               }
+               else if (xml.Name == "ReplaceString") {
+                  replaceString = xml.ReadString();
+               }
+               else if (xml.Name == "BalancePos") {
+                  string ndx = xml.ReadString();
+
+                  try {
+                     balancePos = Int32.Parse(ndx, NumberStyles.Integer);
+                  }
+                  catch (FormatException) {
+                  }
+               }
+               else if (xml.Name == "Income") {
+                  income = (xml.ReadString() == "1");
+               }
+               else if (xml.LocalName == "Update") {
+                  xml.ReadStartElement();
+
+                  while (xml.IsStartElement()) {
+                     if (xml.Name == "Time") {
+                        try {
+                           DateTime utm = DateTime.Parse(xml.ReadString(), CultureInfo.InvariantCulture);
+                           updateTime.Add(utm);
+                        }
+                        catch (FormatException) {
+                        }
+                     }
+                     else if (xml.Name == "Every") {
+                        try {
+                           updateEvery = TimeSpan.Parse(xml.ReadString());
+                        }
+                        catch (FormatException) {
+                        }
+                     }
+                     else {
+                        xml.Skip();
+                        continue;
+                     }
+                     xml.ReadEndElement();
+                  }
+               }
+
+               // After the Update block the reader sits on the next element, so this check runs
+               // against that element rather than being an else branch.
+               if (xml.Name == "RegKey") {
+                   regKeyName = xml.ReadString();
+               }
+               else {
+                  xml.Skip();
+                  continue;
+               }
+
+               xml.ReadEndElement();
+            }
          }
          catch (FileNotFoundException) {
             throw new EConfigNotFoundException();
          }
          catch (XmlException) {
             throw new EConfigException();
-         }
-
-         xml.MoveToContent();
-         xml.ReadStartElement();
-
-         while (xml.IsStartElement()) {
-            if (xml.Name == "PhoneNum") {
-               phoneNum = xml.ReadString();
-            }
-            else if (xml.Name == "SearchString") {
-               searchString = xml.ReadString();
-            }
-            else if (xml.Name == "ReplaceString") {
-               replaceString = xml.ReadString();
-            }
-            else if (xml.Name == "BalancePos") {
-               string ndx = xml.ReadString();
-
-               try {
-                  // A non-numeric BalancePos throws FormatException, which is not caught here.
-                  balancePos = Int32.Parse(ndx, NumberStyles.Integer);
-               }
-               catch (ArgumentException) {
-               }
-            }
-            else if (xml.Name == "Income") {
-               income = (xml.ReadString() == "1");
-            }
-            else if (xml.LocalName == "Update") {
-               xml.ReadStartElement();
-
-               while (xml.IsStartElement()) {
-                  if (xml.Name == "Time") {
-                     try {
-                        DateTime utm = DateTime.Parse(xml.ReadString(), CultureInfo.InvariantCulture);
-                        updateTime.Add(utm);
-                     }
-                     catch (FormatException) {
-                     }
-                  }
-                  else if (xml.Name == "Every") {
-                     try {
-                        updateEvery = TimeSpan.Parse(xml.ReadString());
-                     }
-                     catch (FormatException) {
-                     }
-                  }
-                  else {
-                     xml.Skip();
-                     continue;
-                  }
-                  xml.ReadEndElement();
-               }
-            }
-
-            // After the Update block the reader sits on the next element, so this check runs
-            // against that element rather than being an else branch.
-            if (xml.Name == "RegKey") {
-                regKeyName = xml.ReadString();
-            }
-            else {
-               xml.Skip();
-               continue;
-            }
-
-            xml.ReadEndElement();
          }
       }
 

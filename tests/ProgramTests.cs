@@ -117,5 +117,41 @@ namespace BSBalance2.Tests {
          Config("<Update><Every>00:04:59</Every></Update>");
          Assert.Single(Run("1"));
       }
+
+      [Fact]
+      public void ScheduledRunSwallowsErrors() {
+         Config("");
+         Run(null);
+         File.WriteAllText(Path.Combine(dir, "BSBalance2.xml"), "<BSBalance><PhoneNum>*100#</BSBalance>");
+         Run("1");
+         File.Delete(Path.Combine(dir, "BSBalance2.xml"));
+         Run("1");
+
+         Assert.Null(Value("Balance"));
+      }
+
+      [Fact]
+      public void BrokenConfigShowsMessageInsteadOfCrashing() {
+         File.WriteAllText(Path.Combine(dir, "BSBalance2.xml"), "<BSBalance><PhoneNum>*100#</BSBalance>");
+         Process p = Start("1", "xvfb-run", "-a", "mono", "BSBalance2.exe");
+         StringBuilder err = new StringBuilder();
+         p.ErrorDataReceived += (s, e) => { lock (err) err.Append(e.Data); };
+         p.BeginErrorReadLine();
+         Thread.Sleep(5000);
+
+         bool running = !p.HasExited;
+         p.Kill(true);
+         p.WaitForExit();
+         Assert.True(running);
+         Assert.DoesNotContain("XmlException", err.ToString());
+      }
+
+      [Fact]
+      public void EmptyBalancePosKeepsFirstField() {
+         Config("<SearchString>%f %f</SearchString><BalancePos></BalancePos>");
+         Run("1,00 2,00");
+
+         Assert.Equal("1.00", Value("Current"));
+      }
    }
 }
