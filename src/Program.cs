@@ -202,6 +202,9 @@ namespace BSBalance2 {
 
             if (p.Length == 0) {
                result += '%';
+
+               // The part after "%%" is literal text.
+               if (++i < rs.Length) result += rs[i];
             }
             else if (p.StartsWith("dd")) {
                result += balanceDayDiff.ToString("F", CultureInfo.InvariantCulture);
@@ -242,8 +245,8 @@ namespace BSBalance2 {
 
       /// <summary>
       /// Scans from pos for the first run of digits, keeping a leading '-' directly before a digit
-      /// and the first '.' or ',' as a '.'. Any other character before a digit is seen restarts the
-      /// number; after a digit it ends it. Returns "" if no digit is found by the end.
+      /// and the first '.' or ',' after a digit as a '.'. Any other character before a digit is seen
+      /// restarts the number; after a digit it ends it. Returns "" if no digit is found by the end.
       /// </summary>
       private static string extractNum(string src, string part, ref int pos) {
          int srcLen = src.Length;
@@ -273,9 +276,7 @@ namespace BSBalance2 {
                pos++;
             }
             else {
-               // A separator seen before any digit is kept too, so ".-5" style noise is discarded
-               // only on the next non-digit.
-               if (dot && (r == '.' || r == ',')) {
+               if (dot && exists && (r == '.' || r == ',')) {
                   dot = false;
                   num += '.';
                   pos++;
@@ -482,6 +483,9 @@ namespace BSBalance2 {
 
             if (p.Length == 0) {
                srcPos = moveTo(result, "%", srcPos);
+
+               // The part after "%%" is literal text to move past.
+               if (++i < r.Length) srcPos = moveTo(result, r[i], srcPos);
             }
             else if (p.StartsWith("-(")) {
                int rbrp = p.IndexOf(')');
@@ -646,10 +650,7 @@ namespace BSBalance2 {
          DateTime min = DateTime.MaxValue;
 
          for (int i = 0; i < updateTime.Count; i++) {
-            DateTime t = updateTime[i];
-            if (t.CompareTo(now) <= 0) {
-               // Only one day is added, so a configured time with an old date may still be the
-               // earliest and in the past.
+            while (updateTime[i].CompareTo(now) <= 0) {
                updateTime[i] = updateTime[i].AddDays(1);
             }
 

@@ -153,5 +153,22 @@ namespace BSBalance2.Tests {
 
          Assert.Equal("1.00", Value("Current"));
       }
+
+      [Fact]
+      public void ReplyRules() {
+         Assert.Equal("-5.00", Balance("%-(минус)%f", "%0", "Баланс: минус 5,00 р."));
+         Assert.Equal("10 (%) 12.05.2010 9:05", Balance("Discount%f%%till%d at%t", "%0 (%%) %1 %2", "Discount 10% till 12.05.2010 at 9:05"));
+         Assert.Equal("150.00", Balance("%f", "%0", "Bal.150.00r"));
+      }
+
+      [Fact]
+      public void DatedTimeInThePastMovesToTheNextDay() {
+         Config("<Update><Time>2020-01-01 08:00</Time></Update>");
+         DateTime before = DateTime.Now;
+         DateTime next = Scheduled(Run("1")[1]);
+
+         Assert.InRange(next, before, before.AddDays(1).AddMinutes(3));
+         Assert.Equal(new TimeSpan(8, 0, 0), next.TimeOfDay);
+      }
    }
 }
