@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -133,17 +131,14 @@ namespace BSBalance2.Tests {
       [Fact]
       public void BrokenConfigShowsMessageInsteadOfCrashing() {
          File.WriteAllText(Path.Combine(dir, "BSBalance2.xml"), "<BSBalance><PhoneNum>*100#</BSBalance>");
-         Process p = Start("1", "xvfb-run", "-a", "mono", "BSBalance2.exe");
-         StringBuilder err = new StringBuilder();
-         p.ErrorDataReceived += (s, e) => { lock (err) err.Append(e.Data); };
-         p.BeginErrorReadLine();
-         Thread.Sleep(5000);
-
-         bool running = !p.HasExited;
-         p.Kill(true);
+         // The message box keeps the program waiting until timeout ends it (124); an unhandled
+         // exception would end it at once.
+         Process p = Start("1", "xvfb-run", "-a", "timeout", "5", "mono", "BSBalance2.exe");
+         string err = p.StandardError.ReadToEnd();
          p.WaitForExit();
-         Assert.True(running);
-         Assert.DoesNotContain("XmlException", err.ToString());
+
+         Assert.Equal(124, p.ExitCode);
+         Assert.DoesNotContain("XmlException", err);
       }
 
       [Fact]
