@@ -98,7 +98,7 @@ namespace BSBalance2 {
 
             string result = replaceResult(balset);
 
-            wrireRegistry(result);
+            writeRegistry(result);
          }
          catch (EFailedException) {
             if (!argExists)
@@ -172,7 +172,7 @@ namespace BSBalance2 {
          k.SetValue("Current", balCurr.ToString(CultureInfo.InvariantCulture), RegistryValueKind.String);
       }
 
-      private static void wrireRegistry(string result) {
+      private static void writeRegistry(string result) {
          RegistryKey k = Registry.LocalMachine.CreateSubKey(regKeyBase + regKeyName);
 
          k.SetValue("Balance", result, RegistryValueKind.String);
