@@ -59,12 +59,12 @@ namespace BSBalance2 {
       /// before the query so a failed query still leaves a next run queued.
       /// </summary>
       static void Main(string[] args) {
-            bool argExists = args.Length > 0;
+         bool scheduledRun = args.Length > 0;
 
          // The "AppRunAtTime" argument marks a scheduled launch; errors are then swallowed
          // silently instead of shown in a message box or rethrown.
-         if (argExists) {
-            argExists = (args[0] == "AppRunAtTime");
+         if (scheduledRun) {
+            scheduledRun = (args[0] == "AppRunAtTime");
          }
 
          try {
@@ -101,19 +101,19 @@ namespace BSBalance2 {
             writeRegistry(result);
          }
          catch (EFailedException) {
-            if (!argExists)
+            if (!scheduledRun)
                MessageBox.Show("Ошибка получения данных");
          }
          catch (EConfigNotFoundException) {
-            if (!argExists)
+            if (!scheduledRun)
                MessageBox.Show("Конфигурационный файл не найден");
          }
          catch (EConfigException) {
-            if (!argExists)
+            if (!scheduledRun)
                MessageBox.Show("Ошибка в конфигурационном файле");
          }
          catch (Exception) {
-            if (!argExists)
+            if (!scheduledRun)
                throw;
          }
       }
