@@ -123,14 +123,14 @@ namespace BSBalance2 {
       /// zero unless Income is set, in which case it is stored as a negative diff. Example:
       /// previous 100.50, current 98.20 gives Diff 2.30, added to DayDiff.
       /// </summary>
-      private static void writeRegistryDiff(List<string> sb) {
-         if (balancePos >= sb.Count) {
+      private static void writeRegistryDiff(List<string> balset) {
+         if (balancePos >= balset.Count) {
             return;
          }
 
          // The balance may use a comma as decimal separator; it is normalised so the invariant
          // culture parse accepts it.
-         string bal = sb[balancePos].Replace(',', '.');
+         string bal = balset[balancePos].Replace(',', '.');
 
          Decimal balCurr = Decimal.Parse(bal, NumberStyles.Number, CultureInfo.InvariantCulture);
 
@@ -190,7 +190,7 @@ namespace BSBalance2 {
       /// diff, and "%N" (one digit, 0-9) the N-th parsed field. Example: "%0 (-%d)" with field
       /// "98.20" and diff 2.30 gives "98.20 (-2.30)". A non-digit after '%' makes int.Parse throw.
       /// </summary>
-      private static string replaceResult(List<string> sb) {
+      private static string replaceResult(List<string> balset) {
          string[] rs = replaceString.Split('%');
 
          if (rs.Length == 0) return "";
@@ -219,8 +219,8 @@ namespace BSBalance2 {
 
                // An index past the parsed fields inserts nothing but keeps the following literal
                // text.
-               if (v < sb.Count) {
-                  result += sb[v];
+               if (v < balset.Count) {
+                  result += balset[v];
                }
 
                result += p.Substring(1);
@@ -465,7 +465,7 @@ namespace BSBalance2 {
       /// skipped in the reply, so each field is read after the previous one. Fields are appended in
       /// order, and their index is what BalancePos and "%N" refer to.
       /// </summary>
-      private static void parseResult(List<string> sb) {
+      private static void parseResult(List<string> balset) {
          int srcPos = 0;
          int srcLen = searchString.Length;
          int resLen = result.Length;
@@ -509,13 +509,13 @@ namespace BSBalance2 {
             }
             else {
                if (p[0] == 'f') {
-                  sb.Add(extractNum(result, p, ref srcPos));
+                  balset.Add(extractNum(result, p, ref srcPos));
                }
                else if (p[0] == 'd') {
-                  sb.Add(extractDate(result, p, ref srcPos));
+                  balset.Add(extractDate(result, p, ref srcPos));
                }
                else if (p[0] == 't') {
-                  sb.Add(extractTime(result, p, ref srcPos));
+                  balset.Add(extractTime(result, p, ref srcPos));
                }
 
                if (p.Length > 1) {
