@@ -419,7 +419,7 @@ namespace BSBalance2 {
       private static string extractTime(string src, string part, ref int pos) {
          int srcLen = src.Length;
 
-         string dateStr = "";
+         string timeStr = "";
 
          while (pos < srcLen && !Char.IsDigit(src[pos])) {
             pos++;
@@ -432,7 +432,7 @@ namespace BSBalance2 {
          if (x == null)
             return "";
 
-         dateStr += x;
+         timeStr += x;
 
          if (pos >= srcLen)
             return "";
@@ -445,7 +445,7 @@ namespace BSBalance2 {
 
          pos++;
 
-         dateStr += d;
+         timeStr += d;
 
          if (pos >= srcLen)
             return "";
@@ -454,9 +454,9 @@ namespace BSBalance2 {
          if (x == null)
             return "";
 
-         dateStr += x;
+         timeStr += x;
 
-         return dateStr;
+         return timeStr;
       }
 
       /// <summary>
