@@ -68,11 +68,9 @@ namespace BSBalance2 {
          }
 
          try {
-            SystemTime st = null;
-
             // A null time cancels any wake-up already registered for this executable, so only the
             // one set by Schedule stays active.
-            CeRunAppAtTime(Assembly.GetExecutingAssembly().Location, st);
+            CeRunAppAtTime(Assembly.GetExecutingAssembly().Location, null);
 
             LoadConf();
 
@@ -467,8 +465,6 @@ namespace BSBalance2 {
       /// </summary>
       private static void parseResult(List<string> balset) {
          int srcPos = 0;
-         int srcLen = searchString.Length;
-         int resLen = result.Length;
 
          string[] r = searchString.Split('%');
 
