@@ -48,10 +48,10 @@ namespace BSBalance2 {
       private static int balancePos = 0;
       private static bool income = false;
       private static bool haveMinus = false;
-      private static decimal balanceDiff = new decimal(0);
-      private static decimal balanceDayDiff = new decimal(0);
+      private static decimal balanceDiff = decimal.Zero;
+      private static decimal balanceDayDiff = decimal.Zero;
       private static List<DateTime> updateTime = new List<DateTime>();
-      private static TimeSpan updateEvery = new TimeSpan(0);
+      private static TimeSpan updateEvery = TimeSpan.Zero;
 
       /// <summary>
       /// Flow: clear any pending wake-up, read config, schedule the next run, query the balance,
@@ -146,7 +146,7 @@ namespace BSBalance2 {
 
          if (startDay != "") {
             if (startDay != today) {
-               balanceDayDiff = new decimal(0);
+               balanceDayDiff = decimal.Zero;
 
                k.SetValue("StartDay", today, RegistryValueKind.String);
             }
@@ -159,7 +159,7 @@ namespace BSBalance2 {
             balanceDiff = balPrev - balCurr;
          }
          else {
-            balanceDiff = new decimal(0);
+            balanceDiff = decimal.Zero;
          }
 
          balanceDayDiff += balanceDiff;
@@ -627,7 +627,7 @@ namespace BSBalance2 {
       private static void Schedule() {
          // Intervals under five minutes, including unset ones, are disabled.
          if (updateEvery.TotalMinutes < 5) {
-            updateEvery = new TimeSpan(0);
+            updateEvery = TimeSpan.Zero;
          }
 
          if (updateTime.Count == 0 && updateEvery.Ticks == 0)
