@@ -168,6 +168,8 @@ namespace BSBalance2 {
          k.SetValue("DayDiff", balanceDayDiff.ToString(CultureInfo.InvariantCulture), RegistryValueKind.String);
          // Current is written last and in invariant form so the next run can parse it as balPrev.
          k.SetValue("Current", balCurr.ToString(CultureInfo.InvariantCulture), RegistryValueKind.String);
+
+         k.Close();
       }
 
       private static void writeRegistry(string result) {
@@ -181,6 +183,8 @@ namespace BSBalance2 {
          k.SetValue("UpdDate", d.ToShortDateString(), RegistryValueKind.String);
          k.SetValue("UpdDateDM", d.ToString("dd.MM"), RegistryValueKind.String);
          k.SetValue("UpdDateTime", d.ToString(), RegistryValueKind.String);
+
+         k.Close();
       }
 
       /// <summary>
@@ -540,7 +544,7 @@ namespace BSBalance2 {
       }
 
       private static void LoadConf() {
-         XmlReader xml;
+         XmlReader xml = null;
          try {
             string appPath = Assembly.GetExecutingAssembly().Location;
 
@@ -621,6 +625,10 @@ namespace BSBalance2 {
          }
          catch (XmlException) {
             throw new EConfigException();
+         }
+         finally {
+            if (xml != null)
+               xml.Close();
          }
       }
 
